@@ -21,7 +21,8 @@ namespace WebBot.Tests
         const string CLE = @"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION";
         readonly string DOSSIER = Path.Combine(Path.GetTempPath(), "webbot-" + Guid.NewGuid().ToString("N"));
         readonly HttpListener SERVEUR = new HttpListener();
-        readonly Dictionary<string, string> PAGES = new Dictionary<string, string>();
+        readonly Dictionary<string, string> PAGES = new Dictionary<string, string>
+        { { "/a.html", "<html>A</html>" }, { "/b.html", "<html>B</html>" }, { "/c.html", "<html>C</html>" } };
         readonly string ADRESSE;
         Process WEBBOT;
 
@@ -45,15 +46,13 @@ namespace WebBot.Tests
                 HttpListenerContext C;
                 try { C = SERVEUR.GetContext(); } catch { return; }
                 string PAGE;
-                lock (PAGES) if (!PAGES.TryGetValue(C.Request.Url.AbsolutePath, out PAGE)) C.Response.StatusCode = 404;
+                if (!PAGES.TryGetValue(C.Request.Url.AbsolutePath, out PAGE)) C.Response.StatusCode = 404;
                 byte[] OCTETS = Encoding.UTF8.GetBytes(PAGE ?? "");
                 C.Response.ContentType = "text/html; charset=utf-8";
                 C.Response.OutputStream.Write(OCTETS, 0, OCTETS.Length);
                 C.Response.Close();
             }
         }
-
-        void PAGE(string NOM, string HTML) { lock (PAGES) PAGES["/" + NOM] = HTML; }
 
         string FICHIER(string NOM) { return Path.Combine(DOSSIER, NOM); }
 
@@ -125,8 +124,6 @@ namespace WebBot.Tests
         [Fact]
         public void DOWNLOAD_SAVES_EACH_PAGE_AND_DELETES_SEARCH_FILE()
         {
-            PAGE("a.html", "<html>A</html>");
-            PAGE("b.html", "<html>B</html>");
             LANCER("WebBot.exe 42");
             ECRIRE_RECHERCHE("1|" + ADRESSE + "a.html", "2|" + ADRESSE + "b.html");
             Assert.Equal("<html>A</html>", CONTENU("42_1.dat"));
@@ -137,9 +134,6 @@ namespace WebBot.Tests
         [Fact]
         public void SECOND_FILE_QUEUES_ONLY_NUMBERS_FROM_THE_HIGHEST_UP()
         {
-            PAGE("a.html", "<html>A</html>");
-            PAGE("b.html", "<html>B</html>");
-            PAGE("c.html", "<html>C</html>");
             LANCER("WebBot.exe 42");
             ECRIRE_RECHERCHE("1|" + ADRESSE + "a.html", "2|" + ADRESSE + "b.html");
             Assert.Equal("<html>B</html>", CONTENU("42_2.dat"));
@@ -153,7 +147,6 @@ namespace WebBot.Tests
         [Fact]
         public void BAD_ENTRY_IS_SKIPPED_AND_QUEUE_KEEPS_MOVING()
         {
-            PAGE("a.html", "<html>A</html>");
             LANCER("WebBot.exe 42");
             ECRIRE_RECHERCHE("4|" + ADRESSE + "a.html", "5|not an address", "6|" + ADRESSE + "a.html");
             Assert.Equal("<html>A</html>", CONTENU("42_6.dat"));
