@@ -42,6 +42,8 @@ namespace WebBot
         }
         private void URL_TELECHARGEMENT(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
+            // A page with frames completes once per frame: only the page itself is saved.
+            if (e.Url != WEBBROWSER.Url) return;
             if(Program.ANALYSE_LOG)  Console.WriteLine("[ TELECHARGEMENT VALIDE DE " + URL + " ]");
 
             // Example: search "42" with entry number "7" gives "42_7.dat" next to the executable.

@@ -128,9 +128,9 @@ namespace WebBot
 
                 FileInfo F = new FileInfo(RECHERCHE_URL_FILE);
                 
-                // The file is re-read only when its length differs from the last recorded size. If
-                // the file is missing, reading its length throws, the outer catch logs it, and the
-                // timer restarts.
+                // The file is re-read only when its length differs from the last recorded size, which
+                // is 0 once the file has been deleted. If the file is missing, reading its length
+                // throws, the outer catch logs it, and the timer restarts.
                 if (RECHERCHE_URL_FILE_SIZE != F.Length)
                   {
                     if(ANALYSE_LOG) Console.WriteLine("[CHARGEMENT ANALYSE URL]");
@@ -141,7 +141,9 @@ namespace WebBot
                     {
                         Application.DoEvents();
 
-                        int COMPTEUR = Convert.ToInt32(L.Split('|')[0]);
+                        // A blank line, or one without a numeric prefix, is skipped.
+                        int COMPTEUR;
+                        if (!int.TryParse(L.Split('|')[0], out COMPTEUR)) continue;
                         // An equal number is accepted too. Example: the highest is 5 and the file
                         // lists 3, 5 and 7, so 5 and 7 are queued and the highest becomes 7.
                         if (COMPTEUR>=NAVIGATEUR_URL_COMPTEUR)
@@ -165,7 +167,7 @@ namespace WebBot
                 {
                     if(ANALYSE_LOG) Console.WriteLine("[ANALYSE URL SANS MODIFICATION : Sortie ]");
                 }
-                RECHERCHE_URL_FILE_SIZE = F.Length;
+                RECHERCHE_URL_FILE_SIZE = File.Exists(RECHERCHE_URL_FILE) ? F.Length : 0;
 
             }
             catch

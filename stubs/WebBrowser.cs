@@ -18,12 +18,15 @@ namespace WebBot
         # endregion
 
         #region NAVIGATION
+        Uri URL_CHARGEE;
         public Uri Url
         {
+            get { return URL_CHARGEE; }
             set
             {
                 using (WebClient CLIENT = new WebClient())
                     DocumentText = CLIENT.DownloadString(value);
+                URL_CHARGEE = value;
                 Timer TIMER = new Timer();
                 TIMER.Interval = 1;
                 TIMER.Tick += delegate

@@ -135,9 +135,10 @@ namespace WebBot.Tests
         public void SECOND_FILE_QUEUES_ONLY_NUMBERS_FROM_THE_HIGHEST_UP()
         {
             LANCER("WebBot.exe 42");
-            ECRIRE_RECHERCHE("1|" + ADRESSE + "a.html", "2|" + ADRESSE + "b.html");
+            ECRIRE_RECHERCHE("0|" + ADRESSE + "c.html", "1|" + ADRESSE + "a.html", "2|" + ADRESSE + "b.html");
             Assert.Equal("<html>B</html>", CONTENU("42_2.dat"));
             ATTENDRE(() => !File.Exists(FICHIER("42.dat")));
+            // Same length as the first file.
             ECRIRE_RECHERCHE("1|" + ADRESSE + "c.html", "2|" + ADRESSE + "c.html", "3|" + ADRESSE + "c.html");
             Assert.Equal("<html>C</html>", CONTENU("42_3.dat"));
             Assert.Equal("<html>C</html>", File.ReadAllText(FICHIER("42_2.dat")));
@@ -148,7 +149,7 @@ namespace WebBot.Tests
         public void BAD_ENTRY_IS_SKIPPED_AND_QUEUE_KEEPS_MOVING()
         {
             LANCER("WebBot.exe 42");
-            ECRIRE_RECHERCHE("4|" + ADRESSE + "a.html", "5|not an address", "6|" + ADRESSE + "a.html");
+            ECRIRE_RECHERCHE("4|" + ADRESSE + "a.html", "", "5|not an address", "x|" + ADRESSE + "b.html", "6|" + ADRESSE + "a.html");
             Assert.Equal("<html>A</html>", CONTENU("42_6.dat"));
             Assert.True(File.Exists(FICHIER("42_4.dat")));
             Assert.False(File.Exists(FICHIER("42_5.dat")));
