@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Windows.Forms;
 using System.Collections.Specialized;
-using System.Windows.Forms.Layout;
 using System.IO;
 using Microsoft.Win32;
 using System.Diagnostics;
