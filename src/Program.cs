@@ -46,12 +46,12 @@ namespace WebBot
                 CODEDEMARRAGE=7000;        
               
             try { 
-            using (RegistryKey X = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION", RegistryKeyPermissionCheck.ReadWriteSubTree))
+            using (RegistryKey CLE = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION", RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 // The per-executable value is written only when none exists, so a value already
                 // set there is kept.
-                if (X.GetValue(Process.GetCurrentProcess().ProcessName + ".exe") == null)
-                    X.SetValue(Process.GetCurrentProcess().ProcessName + ".exe", CODEDEMARRAGE, RegistryValueKind.DWord);
+                if (CLE.GetValue(Process.GetCurrentProcess().ProcessName + ".exe") == null)
+                    CLE.SetValue(Process.GetCurrentProcess().ProcessName + ".exe", CODEDEMARRAGE, RegistryValueKind.DWord);
                      }
             } catch { if(ANALYSE_LOG) Console.WriteLine("[ERREUR MISE A JOUR BROWSER]");}
 
